@@ -480,6 +480,9 @@ public partial class MainPage : ContentPage
 			}
 		};
 		root.GestureRecognizers.Add(pan);
+		var drag = new DragGestureRecognizer();
+		drag.DragStarting += (s, e) => { e.Data.Properties["piece"] = piece; e.Data.Properties["pieceIndex"] = index; };
+		root.GestureRecognizers.Add(drag);
 
 		return root;
 	}

@@ -97,8 +97,8 @@ public class GameBoardView : Grid
                 };
                 _cells[r, c] = cell;
                 Children.Add(cell);
-                SetRow(cell, r);
-                SetColumn(cell, c);
+                Grid.SetRow(cell, r);
+                Grid.SetColumn(cell, c);
             }
         }
 
