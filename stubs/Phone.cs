@@ -27,6 +27,9 @@ public sealed partial class Phone
 
     public bool Ended { get; private set; }
 
+    /// <summary>The page on the screen.</summary>
+    public Page Page => _page;
+
     public static string DefaultDataDirectory(Type appDelegate) => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         appDelegate.Assembly.GetName().Name!);
