@@ -32,13 +32,6 @@ public sealed class MainLoop : SynchronizationContext, IDispatcher
 
     public override void Post(SendOrPostCallback d, object? state) => Dispatch(() => d(state));
 
-    public override void Send(SendOrPostCallback d, object? state)
-    {
-        if (IsDispatchRequired)
-            throw new InvalidOperationException("The stand-in main loop only runs on its own thread.");
-        d(state);
-    }
-
     public bool Dispatch(Action action)
     {
         lock (_gate)

@@ -131,6 +131,10 @@ public sealed partial class Phone
         var target = board.GestureRecognizers.OfType<DropGestureRecognizer>().First();
         var step = BoardCell(1, 1) - BoardCell(0, 0);
         var point = BoardCell(row, col) + new Size(step.Width / 2, step.Height / 2);
+        // A platform only tells the board of a drag that is over it.
+        var local = RelativeTo(point, board);
+        if (local.X < 0 || local.Y < 0 || local.X >= board.Width || local.Y >= board.Height)
+            return Screen();
         var over = new DragAt(starting.Data, this, point);
         target.SendDragOver(over);
         Pump(Settle);
@@ -146,6 +150,8 @@ public sealed partial class Phone
     /// <summary>Taps the page's button with this text.</summary>
     public bool Tap(string text)
     {
+        if (_alerts.Count > 0)
+            return false;
         var button = Descendants(_page).OfType<Button>().FirstOrDefault(b => b.Text == text && IsTouchable(b));
         ((IButton?)button)?.Clicked();
         Pump(Settle);
@@ -156,7 +162,7 @@ public sealed partial class Phone
     public bool Menu(string? text = null)
     {
         var shell = Shell;
-        if (shell is null)
+        if (shell is null || _alerts.Count > 0)
             return false;
         shell.FlyoutIsPresented = true;
         var item = shell.Items.OfType<IMenuItemController>().FirstOrDefault(i => ((BaseShellItem)i).Title == text);
@@ -186,11 +192,11 @@ public sealed partial class Phone
         return number >= 1 && number <= views.Count && IsTouchable(views[number - 1]) ? views[number - 1] : null;
     }
 
-    // A touch reaches a view only when it and its parents are shown and it is not input
-    // transparent, nor inside a layout that passes that on to its children.
-    private static bool IsTouchable(VisualElement view)
+    // A touch reaches a view only when no alert is open, it and its parents are shown, and it is
+    // not input transparent, nor inside a layout that passes that on to its children.
+    private bool IsTouchable(VisualElement view)
     {
-        if (!view.IsEnabled || view.InputTransparent)
+        if (_alerts.Count > 0 || !view.IsEnabled || view.InputTransparent)
             return false;
         for (Element? e = view; e is not null; e = e.Parent)
             if (e is VisualElement { IsVisible: false } || (e != view && e is Layout { InputTransparent: true, CascadeInputTransparent: true }))

@@ -86,13 +86,21 @@ public class MenuTests
     }
 
     [Fact]
-    public void HowToPlayAndAboutShowTheirAlerts()
+    public void HowToPlayShowsTheRules()
     {
         var phone = Launch();
+
         phone.Menu("How To Play");
+
         Assert.Equal("How To Play", phone.Screen().Dialog?.Title);
-        Assert.Equal(["Got it!"], phone.Screen().Dialog!.Buttons);
-        phone.Answer("Got it!");
+        Assert.Contains("Desktop: Drag a piece from the tray onto the board.", phone.Screen().Dialog!.Message);
+        Assert.True(phone.Answer("Got it!"));
+    }
+
+    [Fact]
+    public void AboutDescribesTheAppAndTheDevice()
+    {
+        var phone = Launch();
 
         phone.Menu("About");
 
