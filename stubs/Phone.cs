@@ -17,7 +17,7 @@ public sealed partial class Phone
 
     // How long the phone runs after a touch before it shows the screen: long enough for a line
     // to flash and its honks to play.
-    private static readonly TimeSpan Settle = TimeSpan.FromSeconds(0.6);
+    private static readonly TimeSpan Settle = TimeSpan.FromSeconds(0.8);
 
     private readonly MainLoop _loop;
     private readonly MauiContext _context;

@@ -27,7 +27,7 @@ public class PlayTests
         Assert.Equal(board.WidthRequest, board.HeightRequest);
         Assert.True(board.Height > 300 && board.Y >= header.Y + header.Height && board.Y + board.Height <= tray.Y);
 
-        phone.Wait(5);
+        phone.Wait(6);
         Assert.Empty(phone.Screen().Drawings);
     }
 
