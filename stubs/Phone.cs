@@ -21,7 +21,6 @@ public sealed partial class Phone
 
     private readonly MainLoop _loop;
     private readonly MauiContext _context;
-    private readonly Application _app;
     private readonly Page _page;
     private readonly List<Alert> _alerts = new();
 
@@ -45,9 +44,9 @@ public sealed partial class Phone
 
         var mauiApp = ((MauiUIApplicationDelegate)Activator.CreateInstance(appDelegate)!).FinishedLaunching();
         _context = new MauiContext(new Services(mauiApp.Services, this));
-        _app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
-        Attach(_app, new AppHandler(this));
-        var window = (Window)((IApplication)_app).CreateWindow(null);
+        var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
+        Attach(app, new AppHandler(this));
+        var window = (Window)((IApplication)app).CreateWindow(null);
         Attach(window, new WindowHandler());
         Attach(window.Page!, new ViewHandler());
         // As a shell renderer does, the shell's current content makes its page.
