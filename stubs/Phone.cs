@@ -128,8 +128,7 @@ public sealed partial class Phone
             return Screen();
         var board = Board();
         var target = board.GestureRecognizers.OfType<DropGestureRecognizer>().First();
-        var step = BoardCell(1, 1) - BoardCell(0, 0);
-        var point = BoardCell(row, col) + new Size(step.Width / 2, step.Height / 2);
+        var point = BoardCell(row + 0.5, col + 0.5);
         // A platform only tells the board of a drag that is over it.
         var local = RelativeTo(point, board);
         if (local.X < 0 || local.Y < 0 || local.X >= board.Width || local.Y >= board.Height)
@@ -208,8 +207,9 @@ public sealed partial class Phone
 
     private View Board() => Descendants(_page).OfType<View>().First(v => v.GestureRecognizers.OfType<DropGestureRecognizer>().Any());
 
-    // The page point of a board cell's top-left corner; cells past the edge continue its steps.
-    private Point BoardCell(int row, int col)
+    // The page point of a board cell's top-left corner (a half step further: its centre); cells
+    // past the edge continue its steps.
+    private Point BoardCell(double row, double col)
     {
         var cells = ((Grid)Board()).Children.OfType<BoxView>().ToList();
         BoxView Cell(int r, int c) => cells.First(b => Grid.GetRow(b) == r && Grid.GetColumn(b) == c);

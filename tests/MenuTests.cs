@@ -82,7 +82,7 @@ public class MenuTests
         Assert.True(fromMenu ? phone.Menu("New Game") : phone.Tap("New Game"));
 
         Assert.Equal(0, phone.Screen().Score());
-        Assert.Equal(Enumerable.Repeat("..........", 10), phone.Screen().Board());
+        Assert.Equal(EmptyBoard, phone.Screen().Board());
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class PlayTests
         Assert.Equal("BBG - Medium", screen.Title);
         Assert.Equal(0, screen.Score());
         Assert.Equal("0", screen.LabelAfter("High Score"));
-        Assert.Equal(Enumerable.Repeat("..........", 10), screen.Board());
+        Assert.Equal(EmptyBoard, screen.Board());
         Assert.Equal(3, screen.Tray.Count);
         Assert.All(screen.Tray, piece => Assert.NotEmpty(piece.Cells));
         Assert.Contains("GooseView", screen.Drawings);

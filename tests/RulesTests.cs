@@ -43,7 +43,7 @@ public class RulesTests
         phone.Drag(second, 0, 5);
 
         var screen = phone.Screen();
-        Assert.Equal(Enumerable.Repeat("..........", 10), screen.Board());
+        Assert.Equal(EmptyBoard, screen.Board());
         Assert.Equal($"Board completely cleared! +{bonus:N0} points!", screen.Dialog?.Message);
         Assert.Equal(before + tall.Cells().Count() + tall.Height * 10 + Combo(tall.Height) + value + bonus, screen.Score());
     }
@@ -72,7 +72,7 @@ public class RulesTests
         phone.Answer("OK");
 
         Assert.Equal(0, phone.Screen().Score());
-        Assert.Equal(Enumerable.Repeat("..........", 10), phone.Screen().Board());
+        Assert.Equal(EmptyBoard, phone.Screen().Board());
     }
 
     [Fact]

@@ -15,6 +15,8 @@ internal static class TestApp
     // Not among the pieces' colours, so a line it helps fill is never of one colour.
     public static readonly Color Filler = Colors.Red;
 
+    public static readonly string[] EmptyBoard = Enumerable.Repeat("..........", 10).ToArray();
+
     public static Phone Launch(string? dataDirectory = null) =>
         Phone.Launch(typeof(AppDelegate), dataDirectory ?? Directory.CreateTempSubdirectory("bbg-test").FullName);
 
