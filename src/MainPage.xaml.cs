@@ -13,6 +13,7 @@ public partial class MainPage : ContentPage
 	private int _piecesPlaced = 0; // ensure no bonus on a fresh empty board
 	private System.Timers.Timer? gameTimer;
 	private bool _initialized = false;
+	private bool _placementCommittedJoined = false;
 	private CancellationTokenSource? _GooseCts;
 	private CancellationTokenSource? _timerCts;
 	private int _timeRemaining = 0; // seconds
@@ -649,8 +650,9 @@ public partial class MainPage : ContentPage
 
 	private void OnPiecePlaced(int pieceIndex)
 	{
-		// Generate a new piece only for the used tray slot
-		_pieces[pieceIndex] = GamePieceFactory.CreateRandom(_rng);
+		// Generate a new piece only for the used tray slot; an index outside the tray frees none
+		if (pieceIndex >= 0 && pieceIndex < _pieces.Length)
+			_pieces[pieceIndex] = GamePieceFactory.CreateRandom(_rng);
 		// Re-rendering clears all tray views, so the pan handlers are rebuilt with new indices.
 		RenderPieceTray(); // re-render all pieces to reflect the new piece
 
@@ -845,6 +847,10 @@ public partial class MainPage : ContentPage
 		base.OnHandlerChanged();
 
 		GameBoard.InputTransparent = false;
+		// The board's event is joined once, however often the handler changes.
+		if (_placementCommittedJoined)
+			return;
+		_placementCommittedJoined = true;
 		GameBoard.PiecePlacementCommitted += async (s, args) =>
 		{
 			AddScore(args.CellsPlaced, args.RowsCleared, args.ColumnsCleared);

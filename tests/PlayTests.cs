@@ -118,6 +118,32 @@ public class PlayTests
     }
 
     [Fact]
+    public void ADropIsScoredOnceAfterThePagesHandlerIsAttachedAgainAndOneNamingNoTraySlotKeepsTheTray()
+    {
+        var phone = Launch();
+        var handler = phone.Page.Handler;
+        phone.Page.Handler = null;
+        phone.Page.Handler = handler;
+        var piece = phone.Tray()[0];
+        var value = phone.PlacementValue(piece);
+
+        phone.Drop(1, 0, 0);
+
+        Assert.Equal(piece.Cells().Count() + value, phone.Screen().Score());
+
+        // A drag that carries a piece but no tray slot is placed and pays its cells alone.
+        var tray = phone.Tray().ToArray();
+        var before = phone.Screen().Score();
+        var drag = ((View)phone.Page.FindByName<Layout>("PieceTray").Children[2]).GestureRecognizers.OfType<DragGestureRecognizer>().First();
+        drag.DragStarting += (s, e) => e.Data.Properties["pieceIndex"] = null;
+
+        phone.Drop(3, 5, 5);
+
+        Assert.Equal(before + tray[2].Cells().Count(), phone.Screen().Score());
+        Assert.Equal(tray, phone.Tray());
+    }
+
+    [Fact]
     public void ClearingARowAndAColumnScoresCellsLinesComboAndValueAndKeepsTheHighScore()
     {
         var data = Directory.CreateTempSubdirectory("bbg-test").FullName;
@@ -166,6 +192,22 @@ public class PlayTests
                 phone.Tap("New Game");
             }
         }
+    }
+
+    [Fact]
+    public void APlacementDuringALineClearWaitsForItAndClearsNothingTwice()
+    {
+        var phone = Launch();
+        var dot = new GamePiece(new[,] { { true } }, Filler);
+        phone.Fill(Row(5).Skip(1).Append((4, 5)).Append((6, 5)), Filler);
+
+        // Row 5 is full and flashing when the second dot comes; it is cleared once, and the
+        // markers that shift into it stay.
+        phone.Board().CommitPlacement(dot, 5, 0, -1);
+        phone.Board().CommitPlacement(dot, 0, 0, -1);
+        phone.Wait(1);
+
+        Assert.Equal(3, phone.Screen().Board().Sum(row => row.Count(ch => ch != '.')));
     }
 
     private static readonly RowComparer Rows = new();

@@ -22,6 +22,8 @@ public class GameBoardView : Grid
     private GamePiece? _currentDragPiece;
     private int _currentDragPieceIndex = -1;
     private (int row, int col)? _previewAnchor;
+    // The running line clear; a placement waits for it so its full lines are not counted again.
+    private Task _lineClear = Task.CompletedTask;
 
     private readonly Color _baseCellColor;
 
@@ -600,6 +602,8 @@ public class GameBoardView : Grid
         int anchorCol,
         int sourcePieceIndex)
     {
+        while (!_lineClear.IsCompleted)
+            await _lineClear;
         if (!CanPlace(piece, anchorRow, anchorCol))
         {
             ClearDragPreview();
@@ -623,7 +627,9 @@ public class GameBoardView : Grid
 
         if (rowsCleared > 0 || colsCleared > 0)
         {
-            var uniform = await AnimateAndClear(fullRows, fullCols);
+            var clear = AnimateAndClear(fullRows, fullCols);
+            _lineClear = clear;
+            var uniform = await clear;
             uniformRows = uniform.rowsCleared;
             uniformCols = uniform.columnsCleared;
         }

@@ -67,11 +67,15 @@ public partial class GooseView : ContentView
 
     public void Stop()
     {
-        // Cancel only ends the loops at their next Task.Delay or loop check; an animation already
-        // in progress finishes on its own.
+        // Cancel ends the loops at their next Task.Delay or loop check. Animations in progress are
+        // aborted so they cannot overwrite the reset below; an aborted step lets its loop start
+        // the next one before that check, so a second pass aborts those.
         _cts?.Cancel();
         _cts?.Dispose();
         _cts = null;
+        for (int pass = 0; pass < 2; pass++)
+            foreach (var part in new VisualElement[] { Goose, BodyGroup, HeadGroup, WingGroup, TailGroup, LowerBeak, EyeGroup, LeftFoot, RightFoot })
+                part.CancelAnimations();
 
         // The visual state is reset to the same values as the markup, including the foot angles of
         // 10 and -8, so a stopped goose looks as it did before starting.
