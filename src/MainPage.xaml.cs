@@ -14,7 +14,7 @@ public partial class MainPage : ContentPage
 	private System.Timers.Timer? gameTimer;
 	private bool _initialized = false;
 	private bool _placementCommittedJoined = false;
-	private CancellationTokenSource? _GooseCts;
+	private CancellationTokenSource? _gooseCts;
 	private CancellationTokenSource? _timerCts;
 	private int _timeRemaining = 0; // seconds
 	private View? _activeClone;
@@ -96,10 +96,10 @@ public partial class MainPage : ContentPage
 
 		// Cancelling a running call lets its Task.Delay end early so overlapping calls never stack
 		// fade-outs.
-		_GooseCts?.Cancel();
-		_GooseCts?.Dispose();
-		_GooseCts = new CancellationTokenSource();
-		var cts = _GooseCts;
+		_gooseCts?.Cancel();
+		_gooseCts?.Dispose();
+		_gooseCts = new CancellationTokenSource();
+		var cts = _gooseCts;
 		var ct = cts.Token;
 
 		try
@@ -122,7 +122,7 @@ public partial class MainPage : ContentPage
 		{
 			// Only the most recent call hides the overlay; an older call cancelled by a newer one
 			// leaves the overlay running for the newer call.
-			if (ReferenceEquals(_GooseCts, cts))
+			if (ReferenceEquals(_gooseCts, cts))
 			{
 				GooseOverlay.Stop();
 				GooseOverlay.IsVisible = false;
@@ -190,11 +190,11 @@ public partial class MainPage : ContentPage
 		var trayH = trayHeight > 0 ? trayHeight : 96;
 		var verticalSpacing = headerH + 8d + 4d; // header plus spacing between header and board, plus a few extra
 
-		var horizontalSpacing = 10d + statusH + 8d + 8d + trayH + 8d; // space for rows 2-4
+		var spaceBelowBoard = 10d + statusH + 8d + 8d + trayH + 8d; // space for rows 2-4
 
 		// Whatever height remains after the header, status row, tray, spacing and padding is the
 		// most the square board can use.
-		var availableHeight = Math.Max(0, Height - totalVertPad - verticalSpacing - horizontalSpacing);
+		var availableHeight = Math.Max(0, Height - totalVertPad - verticalSpacing - spaceBelowBoard);
 
 		var size = Math.Floor(Math.Max(0, Math.Min(availWidth, availableHeight)));
 		if (size <= 0)
@@ -809,14 +809,14 @@ public partial class MainPage : ContentPage
 		}
 	}
 
-	private void AddScore(int baseCells, int clearedLines, int clearedColumns)
+	private void AddScore(int baseCells, int clearedRows, int clearedColumns)
 	{
 		// Base: number of cells placed
 		var delta = baseCells;
 
-		if (clearedLines > 0)
+		if (clearedRows > 0)
 		{
-			delta += clearedLines * 10;
+			delta += clearedRows * 10;
 		}
 
 		if (clearedColumns > 0)
@@ -824,11 +824,11 @@ public partial class MainPage : ContentPage
 			delta += clearedColumns * 10;
 		}
 
-		// Combo bonus based on total cleared lines+columns in this move
-		var linesColumnsCleared = clearedLines + clearedColumns;
+		// Combo bonus based on total cleared rows+columns in this move
+		var linesCleared = clearedRows + clearedColumns;
 		// The combo depends on the total number of lines. For example, 2 rows and 1 column make 3,
 		// which gives 31 cells×1 + 30 + 600. Seven or more lines give a flat 10000.
-		delta += linesColumnsCleared switch
+		delta += linesCleared switch
 		{
 			1 => 100,
 			2 => 300,
@@ -836,7 +836,7 @@ public partial class MainPage : ContentPage
 			4 => 1000,
 			5 => 2000,
 			6 => 4000,
-			_ => linesColumnsCleared > 6 ? 10000 : 0
+			_ => linesCleared > 6 ? 10000 : 0
 		};
 
 		AddRawScore(delta);

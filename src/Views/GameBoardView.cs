@@ -408,7 +408,7 @@ public class GameBoardView : Grid
                Math.Abs(aa - ba) < 0.001f;
     }
 
-    private async Task<(int rowsCleared, int columnsCleared)> AnimateAndClear(List<int> fullRows, List<int> fullCols)
+    private async Task<(int uniformRows, int uniformCols)> AnimateAndClear(List<int> fullRows, List<int> fullCols)
     {
         // Play honks immediately upon detecting at least one full row/col
         int totalClearsForSound = (fullRows?.Count ?? 0) + (fullCols?.Count ?? 0);
@@ -630,8 +630,8 @@ public class GameBoardView : Grid
             var clear = AnimateAndClear(fullRows, fullCols);
             _lineClear = clear;
             var uniform = await clear;
-            uniformRows = uniform.rowsCleared;
-            uniformCols = uniform.columnsCleared;
+            uniformRows = uniform.uniformRows;
+            uniformCols = uniform.uniformCols;
         }
 
     // (Honk sounds already triggered in AnimateAndClear)
