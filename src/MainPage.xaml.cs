@@ -140,7 +140,7 @@ public partial class MainPage : ContentPage
 
 	private void GenerateInitialPieces()
 	{
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < _pieces.Length; i++)
 			_pieces[i] = GamePieceFactory.CreateRandom(_rng);
 
 		RenderPieceTray();
@@ -255,8 +255,8 @@ public partial class MainPage : ContentPage
 			VerticalOptions = LayoutOptions.Center,
 			StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(8) },
 			StrokeThickness = 0,
-			WidthRequest = 70,
-			HeightRequest = 70
+			WidthRequest = targetContainer,
+			HeightRequest = targetContainer
 		};
 
 		var grid = new Grid
@@ -291,7 +291,7 @@ public partial class MainPage : ContentPage
 						Color = Color.FromArgb("#393E46"),
 						WidthRequest = cell,
 						HeightRequest = cell,
-						CornerRadius = (CornerRadius)inner,
+						CornerRadius = inner,
 						InputTransparent = true
 					};
 					grid.Children.Add(bg);
@@ -321,7 +321,7 @@ public partial class MainPage : ContentPage
 					Color = cellColor,
 					WidthRequest = cell,
 					HeightRequest = cell,
-					CornerRadius = (CornerRadius)inner
+					CornerRadius = inner
 				};
 				grid.Children.Add(tile);
 				// The shape is shifted by one cell to sit inside the margin frame.
@@ -332,12 +332,12 @@ public partial class MainPage : ContentPage
 
 		// The X overlay shares this 70×70 cell so it covers the whole tile when the piece cannot
 		// be placed.
-		var cellWrapper = new Grid { WidthRequest = 70, HeightRequest = 70, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
+		var cellWrapper = new Grid { WidthRequest = targetContainer, HeightRequest = targetContainer, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
 		cellWrapper.Children.Add(grid);
 		root.Content = new Grid
 		{
-			WidthRequest = 70,
-			HeightRequest = 70,
+			WidthRequest = targetContainer,
+			HeightRequest = targetContainer,
 			Children = { cellWrapper, new Label
 				{
 					Text = "X",
@@ -636,7 +636,7 @@ public partial class MainPage : ContentPage
 				continue;
 
 			var canPlace = GameBoard.CanPlaceAnywhere(piece);
-			var overlay = FindDescendantByAutomationId<Label>((View?)wrapper.Content, "XOverlay");
+			var overlay = FindDescendantByAutomationId<Label>(wrapper.Content, "XOverlay");
 			if (overlay is not null)
 				overlay.IsVisible = !canPlace;
 			wrapper.Opacity = canPlace ? 1.0 : 0.35;

@@ -158,9 +158,8 @@ public class GameBoardView : Grid
             ClearDragPreview();
             return;
         }
-        var boardPos = new Point(boardPosOpt.Value.X, boardPosOpt.Value.Y);
 
-        if (!TryGetAnchor(boardPos, out int anchorRow, out int anchorCol))
+        if (!TryGetAnchor(boardPosOpt.Value, out int anchorRow, out int anchorCol))
         {
             ClearDragPreview();
             return;
